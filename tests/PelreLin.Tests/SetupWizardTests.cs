@@ -1,0 +1,64 @@
+using PelreLin.SetupWizard;
+using Xunit;
+
+namespace PelreLin.Tests;
+
+public class SetupWizardTests
+{
+    [Fact]
+    public async Task CopyInstall_LandsEveryFileAndReportsDone()
+    {
+        var payload = TestHome.NewDir();
+        File.WriteAllText(Path.Combine(payload, SetupPaths.ExeName), "exe");
+        Directory.CreateDirectory(Path.Combine(payload, "Assets"));
+        File.WriteAllText(Path.Combine(payload, "Assets", "a.png"), "png");
+        var target = Path.Combine(TestHome.NewDir(), "PelreLin");
+        var progress = new ProgressLog();
+
+        await InstallService.CopyInstallAsync(payload, target, false, false, false, "0.1.0", progress);
+
+        Assert.True(File.Exists(Path.Combine(target, SetupPaths.ExeName)));
+        Assert.Equal("png", File.ReadAllText(Path.Combine(target, "Assets", "a.png")));
+        Assert.Equal(100, progress.Values[^1]);
+    }
+
+    [Fact]
+    public async Task CopyInstall_WithoutExe_Fails()
+    {
+        var payload = TestHome.NewDir();
+        var ex = await Assert.ThrowsAnyAsync<Exception>(() => InstallService.CopyInstallAsync(
+            payload, TestHome.NewDir(), false, false, false, "0.1.0", new ProgressLog()));
+        Assert.Equal(string.Format(WizardStrings.MissingExeFmt, SetupPaths.ExeName), ex.Message);
+    }
+
+    [Fact]
+    public async Task SilentSetup_NonZeroExit_Fails()
+    {
+        var dir = TestHome.NewDir();
+        var setup = Path.Combine(dir, "setup.exe");
+        File.WriteAllText(setup, "#!/bin/sh\nexit 3\n");
+        File.SetUnixFileMode(setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var ex = await Assert.ThrowsAnyAsync<Exception>(() => InstallService.RunSilentNsisAsync(
+            setup, TestHome.NewDir(), false, false, new ProgressLog()));
+        Assert.Equal(string.Format(WizardStrings.InstallExitCodeFmt, 3), ex.Message);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Uninstall_RemovesFolder_AndUserDataByFlag(bool removeUserData)
+    {
+        var installDir = Path.Combine(TestHome.NewDir(), "PelreLin");
+        Directory.CreateDirectory(Path.Combine(installDir, "sub"));
+        File.WriteAllText(Path.Combine(installDir, SetupPaths.ExeName), "exe");
+        File.WriteAllText(Path.Combine(installDir, "sub", "x.dll"), "dll");
+        Directory.CreateDirectory(SetupPaths.AppDataDir);
+        File.WriteAllText(Path.Combine(SetupPaths.AppDataDir, "wizard-test.json"), "{}");
+
+        await InstallService.UninstallAsync(installDir, true, removeUserData, true, new ProgressLog());
+
+        Assert.False(Directory.Exists(installDir));
+        Assert.Equal(!removeUserData, File.Exists(Path.Combine(SetupPaths.AppDataDir, "wizard-test.json")));
+    }
+}

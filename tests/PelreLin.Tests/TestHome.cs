@@ -1,0 +1,41 @@
+using System.Runtime.CompilerServices;
+
+namespace PelreLin.Tests;
+
+/// <summary>
+/// Points HOME and the XDG folders at one temporary folder before any test runs, so the code's
+/// %AppData% / %LocalAppData% paths never touch the real profile.
+/// </summary>
+internal static class TestHome
+{
+    public static string Root { get; private set; } = "";
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "pelrelin-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        // GetFolderPath answers "" for a folder that does not exist, so they are made here.
+        var config = Directory.CreateDirectory(Path.Combine(Root, ".config")).FullName;
+        var data = Directory.CreateDirectory(Path.Combine(Root, ".local", "share")).FullName;
+        Directory.CreateDirectory(Path.Combine(Root, "Desktop"));
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(Root, ".codex"));
+    }
+
+    public static string NewDir()
+    {
+        var dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
+
+/// <summary>Records progress reports synchronously.</summary>
+internal sealed class ProgressLog : IProgress<double>
+{
+    public readonly List<double> Values = new();
+    public void Report(double value) { lock (Values) Values.Add(value); }
+}
