@@ -37,3 +37,32 @@ internal struct PelrelinSystemStatsNative
     public double NetUpBps;
     public double NetDownBps;
 }
+
+/// <summary>
+/// Entry points of the native encoder library pelrelin_core. The library is not part of this
+/// repository; RegionRecorder falls back to its managed writers when it cannot be loaded.
+/// </summary>
+internal static class PelrelinCoreNative
+{
+    private const string Dll = "pelrelin_core";
+
+    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int pelrelin_record_start(ref PelrelinRecordConfigNative config, byte[] utf8PathNul);
+
+    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int pelrelin_record_stop();
+
+    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int pelrelin_record_is_active();
+
+    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+    public static extern long pelrelin_record_elapsed_ms();
+
+    /// <summary>UTF-8 bytes of <paramref name="text"/> followed by a terminating 0.</summary>
+    public static byte[] ToUtf8Nul(string text)
+    {
+        var bytes = new byte[System.Text.Encoding.UTF8.GetByteCount(text) + 1];
+        System.Text.Encoding.UTF8.GetBytes(text, 0, text.Length, bytes, 0);
+        return bytes;
+    }
+}
