@@ -92,6 +92,26 @@ public static class EnergyBarBeat
     public static double GetTrembleY(DependencyObject obj) => (double)obj.GetValue(TrembleYProperty);
     public static void SetTrembleY(DependencyObject obj, double value) => obj.SetValue(TrembleYProperty, value);
 
+    /// <summary>
+    /// An explicit stop: strength 0 and every output back at rest at once, since the envelope
+    /// only moves while Strength keeps changing.
+    /// </summary>
+    public static void Reset(DependencyObject d)
+    {
+        SetStrength(d, 0);
+        var state = States.GetOrCreateValue(d);
+        state.Envelope = 0;
+        state.LastRaw = 0;
+        state.Flux = 0;
+        state.Climax = 0;
+        SetFillOpacity(d, 1.0);
+        SetGlowOpacity(d, 0.0);
+        SetGlowBlur(d, 0);
+        SetWaveAmplitude(d, 0);
+        SetTrembleX(d, 0);
+        SetTrembleY(d, 0);
+    }
+
     private static void OnStrengthChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         // Input is clamped to 0..1; a value of 1.7 is handled as 1.0.

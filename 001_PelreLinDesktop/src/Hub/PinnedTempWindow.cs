@@ -106,7 +106,7 @@ public partial class PinnedTempWindow : Window
         // feature off never leaves a stale pulse.
         foreach (var row in _rows.Values)
         {
-            EnergyBarBeat.SetStrength(row.Bar, 0);
+            EnergyBarBeat.Reset(row.Bar);
             row.Fan.ApplyBeat(0);
         }
     }

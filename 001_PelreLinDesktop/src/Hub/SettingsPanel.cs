@@ -53,7 +53,7 @@ public partial class SettingsPanel : UserControl
         ShowPowerCostCheck.IsChecked = appConfig.ShowPowerCost;
         MusicReactiveBarsCheck.IsChecked = appConfig.MusicReactiveBars;
 
-        // Clamped before assignment so the label matches the slider, which coerces to its 0.3–2
+        // Clamped before assignment so the label matches the slider, which coerces to its 0.5–2
         // range anyway; e.g. 1.25 shows "125%".
         var heightScale = MusicBeatVisual.ClampHeightScale(appConfig.MusicBeatHeightScale);
         MusicBeatHeightSlider.Value = heightScale;
