@@ -953,7 +953,7 @@ namespace PelreLin.Desktop.Hub
                 CornerRadius = new CornerRadius(999),
                 Padding = new Thickness(6, 1, 6, 1),
                 Margin = new Thickness(6, 0, 0, 0),
-                Background = Brush(color + "1F"),
+                Background = Brush("#1F" + color.TrimStart('#')),
                 Child = new TextBlock
                 {
                     Text = text,
@@ -990,8 +990,8 @@ namespace PelreLin.Desktop.Hub
 
         private static System.Windows.Media.SolidColorBrush Brush(string hex)
         {
-            // Accepts #RRGGBB and #AARRGGBB strings. TagChip appends "1F" to a 6-digit colour to
-            // add a low alpha. An unparsable string throws.
+            // Accepts #RRGGBB and #AARRGGBB strings. TagChip puts the alpha "1F" (12%) in front of a
+            // 6-digit colour. An unparsable string throws.
             return (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom(hex)!;
         }
 
