@@ -604,7 +604,7 @@ public partial class FenceWindow : Window
             // large fence loads. For example, 30 paths give 5 yields. The epoch check at the top
             // of the loop runs again after each one.
             if (count % 6 == 0)
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+                await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         }
         // A rebuild that was overtaken must not overwrite the icon count or hide the loading
         // overlay that the newer rebuild still owns.
