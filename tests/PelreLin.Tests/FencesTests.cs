@@ -82,3 +82,42 @@ public class FencesTests
         Assert.DoesNotContain(b, new AppUsageStore().GetFrequentPaths());
     }
 }
+
+public class FenceServiceRulesTests
+{
+    [Fact]
+    public void SavedLayoutWithNullMembers_LoadsEmptyAndUsable()
+    {
+        var store = new FenceLayoutStore(new LoggingService());
+        File.WriteAllText(store.FilePath, "{\"Preset\":null,\"EnabledGroups\":null,\"Fences\":[{\"Id\":\"a\",\"ItemPaths\":null}]}");
+
+        var layout = PelreLin.Desktop.Fences.FenceService.LoadLayout(store);
+
+        Assert.Equal("classic", layout.Preset);
+        Assert.Contains("apps", layout.EnabledGroups);
+        Assert.Empty(layout.Fences.Single().ItemPaths);
+        File.Delete(store.FilePath);
+    }
+
+    [Fact]
+    public void MovingAPath_TakesItOutOfTheOtherFences()
+    {
+        var a = new FenceRectModel { Id = "a", ItemPaths = [@"C:\x.txt"] };
+        var b = new FenceRectModel { Id = "b", ItemPaths = [@"C:\y.txt"] };
+        var target = new FenceRectModel { Id = "t", ItemPaths = [@"c:\X.TXT"] };
+
+        var holders = PelreLin.Desktop.Fences.FenceService.OthersHolding([a, b, target], target, @"C:\x.txt");
+
+        Assert.Equal([a], holders);
+    }
+
+    [Theory]
+    [InlineData("  工作  ", "旧", "工作")]
+    [InlineData("   ", "旧", null)]
+    [InlineData("旧", "旧", null)]
+    [InlineData("0123456789012345678901234567890123456789", "旧", "01234567890123456789012345678901")]
+    public void Rename_IsTrimmedCappedAndIgnoredWhenBlank(string raw, string current, string? expected)
+    {
+        Assert.Equal(expected, PelreLin.Desktop.Fences.FenceService.CleanTitle(raw, current));
+    }
+}
