@@ -579,6 +579,8 @@ public sealed class CaptureService : IDisposable
         catch (Exception ex)
         {
             _log.Error("Recording start failed: " + ex.Message);
+            // An overlay that asked for a live recording is still in its live mode: close it.
+            _overlay?.CloseAfterLiveRecording();
             RestoreOrb();
         }
     }
@@ -630,6 +632,7 @@ public sealed class CaptureService : IDisposable
             // the user can keep going.
             if (saved == null)
             {
+                _longCaptureWindow.SetStartedState(true);
                 _longCaptureWindow.UpdateStatus("没有采集到可拼接的内容。");
                 return;
             }
@@ -644,6 +647,7 @@ public sealed class CaptureService : IDisposable
         catch (Exception ex)
         {
             // The session and window are kept after a failure, so the user can try again.
+            _longCaptureWindow?.SetStartedState(true);
             _longCaptureWindow?.UpdateStatus("拼接失败，请重新开始。");
             _log.Error("Long screenshot failed: " + ex.Message);
         }
@@ -658,16 +662,17 @@ public sealed class CaptureService : IDisposable
     }
 
     /// <summary>
-    /// Hides the orb only when asked and when visibility callbacks are bound, and records whether
-    /// it was visible beforehand.
+    /// Hides the orb only when asked and when visibility callbacks are bound. It remembers only a
+    /// visible orb, so a second call while already hidden keeps the earlier record.
     /// </summary>
     private void MaybeHideOrb(bool hide)
     {
         if (!hide || _getOrbVisible == null || _setOrbVisible == null)
             return;
-        _orbWasVisible = _getOrbVisible();
-        if (_orbWasVisible)
-            _setOrbVisible(false);
+        if (!_getOrbVisible())
+            return;
+        _orbWasVisible = true;
+        _setOrbVisible(false);
     }
 
     /// <summary>

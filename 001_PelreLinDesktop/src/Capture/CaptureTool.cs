@@ -14,4 +14,6 @@ public enum CaptureTool
     Text = 6,
     Sequence = 7,
     Mosaic = 8,
+    /// <summary>Pointer mode: no drawing tool; the selection can be moved and resized.</summary>
+    Select = 9,
 }

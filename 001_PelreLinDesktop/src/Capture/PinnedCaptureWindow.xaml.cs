@@ -182,8 +182,10 @@ public partial class PinnedCaptureWindow : Window
 
     private void ConfirmEdit()
     {
-        // Pending text is committed before export so it ends up in the baked image.
+        // Pending text is committed before export so it ends up in the baked image; the OCR line
+        // boxes are cleared so they do not.
         HideTextEditor(commit: true);
+        OcrOverlay.Clear();
         var png = _surface?.ExportPng(_baseImage?.PixelWidth, _baseImage?.PixelHeight);
         if (png is { Length: > 0 })
         {
@@ -203,6 +205,7 @@ public partial class PinnedCaptureWindow : Window
     private void SaveToFile()
     {
         HideTextEditor(commit: true);
+        OcrOverlay.Clear();
         var png = _surface?.ExportPng(_baseImage?.PixelWidth, _baseImage?.PixelHeight);
         if (png == null)
         {

@@ -290,6 +290,11 @@ public sealed class RegionRecorder : IDisposable
 
         // Frames are cloned because the GDI+ multi-frame save holds onto the image it is given.
         using var first = (Bitmap)frames[0].Clone();
+        // The frame delay (in 1/100 s, one per frame) follows fps, and a loop count of 0 repeats
+        // for ever.
+        var delay = Math.Max(2, (int)Math.Round(100.0 / Math.Max(1, fps)));
+        first.SetPropertyItem(GifProperty(0x5100, 4, Enumerable.Range(0, frames.Count).SelectMany(_ => BitConverter.GetBytes(delay)).ToArray()));
+        first.SetPropertyItem(GifProperty(0x5101, 3, BitConverter.GetBytes((short)0)));
         var encParams = new EncoderParameters(1);
         encParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
         first.Save(stream, encoder, encParams);
@@ -304,6 +309,16 @@ public sealed class RegionRecorder : IDisposable
         encParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
         // The flush ends the multi-frame stream; without it the GIF is left incomplete.
         first.SaveAdd(encParams);
+    }
+
+    private static PropertyItem GifProperty(int id, short type, byte[] value)
+    {
+        var item = (PropertyItem)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(PropertyItem));
+        item.Id = id;
+        item.Type = type;
+        item.Len = value.Length;
+        item.Value = value;
+        return item;
     }
 
     private static ImageCodecInfo? GetEncoder(ImageFormat format) =>
