@@ -9,12 +9,12 @@ public partial class FenceChromeMenuWindow : Window
     public FenceChromeMenuWindow()
     {
         InitializeComponent();
-        FenceMenu.Attach(this);
+        GlassMenu.Attach(this);
     }
 
     public void ShowFor(Point anchorDip, bool light, HubSkinTheme.Skin accent, Action onRename, Action onSync, Action onEmpty, Action onClose)
     {
-        FenceMenu.Show(this, Card, ItemsHost, anchorDip,
+        GlassMenu.Show(this, Card, ItemsHost, anchorDip,
         [
             ("重命名", onRename, false),
             ("同步此分区", onSync, false),

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using PelreLin.Desktop.Hub;
 
 namespace PelreLin.Desktop.Fences;
 
@@ -9,7 +10,7 @@ public partial class FenceIconMenuWindow : Window
     public FenceIconMenuWindow()
     {
         InitializeComponent();
-        FenceMenu.Attach(this);
+        GlassMenu.Attach(this);
     }
 
     public void ShowFor(Point anchorDip, Action onOpen, Action onReveal, Action onCopyPath, Action onRemove, Action onDelete,
@@ -24,6 +25,6 @@ public partial class FenceIconMenuWindow : Window
         items.Add(("复制路径", onCopyPath, false));
         items.Add((removeLabel, onRemove, false));
         items.Add((deleteLabel, onDelete, true));
-        FenceMenu.Show(this, Card, ItemsHost, anchorDip, items, light: false, Color.FromRgb(0x38, 0xBD, 0xF8));
+        GlassMenu.Show(this, Card, ItemsHost, anchorDip, items, light: false, Color.FromRgb(0x38, 0xBD, 0xF8));
     }
 }

@@ -144,7 +144,7 @@ internal static class FlagWallpaperService
             if (localPath is null && !forceRefresh && RemoteScenes.TryGetValue(code, out var featuredUrl))
             {
                 Report("正在下载精选壁纸…", 5);
-                localPath = await DownloadToCacheAsync(code, featuredUrl, ct, progress).ConfigureAwait(false);
+                localPath = await TryDownloadFeaturedAsync(code, featuredUrl, ct, progress).ConfigureAwait(false);
                 if (localPath is not null && IsBrokenWallpaper(localPath))
                 {
                     TryDelete(localPath);
@@ -163,7 +163,7 @@ internal static class FlagWallpaperService
             if (localPath is null && forceRefresh && RemoteScenes.TryGetValue(code, out featuredUrl))
             {
                 Report("正在下载精选壁纸…", 5);
-                localPath = await DownloadToCacheAsync(code, featuredUrl, ct, progress).ConfigureAwait(false);
+                localPath = await TryDownloadFeaturedAsync(code, featuredUrl, ct, progress).ConfigureAwait(false);
                 if (localPath is not null && IsBrokenWallpaper(localPath))
                 {
                     TryDelete(localPath);
@@ -330,6 +330,22 @@ internal static class FlagWallpaperService
         {
             // Any hosted failure returns null so ApplyAsync can fall through to the featured image
             // or a search.
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A failed featured download counts as no file, as a hosted one does, so ApplyAsync goes on to
+    /// the other sources; only cancellation propagates.
+    /// </summary>
+    static async Task<string?> TryDownloadFeaturedAsync(string code, string url, CancellationToken ct, IProgress<ProgressInfo>? progress)
+    {
+        try
+        {
+            return await DownloadToCacheAsync(code, url, ct, progress).ConfigureAwait(false);
+        }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
             return null;
         }
     }

@@ -2,15 +2,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PelreLin.Desktop.Hub;
 
-namespace PelreLin.Desktop.Fences;
+namespace PelreLin.Desktop.Hub;
 
 /// <summary>
-/// The popup behaviour the two fence menus share: glass rows, placement at an anchor inside the
-/// work area, hiding on Deactivated and Esc, and running an item's action after hiding.
+/// The popup behaviour the fence menus and the tray menu share: glass rows, placement at an anchor
+/// inside the work area, hiding on Deactivated and Esc, and running an item's action after hiding.
 /// </summary>
-internal static class FenceMenu
+internal static class GlassMenu
 {
     public static void Attach(Window menu)
     {
