@@ -103,8 +103,6 @@ public partial class HubWindow : Window
         if (capture != null)
         {
             capture.HistoryChanged += RebuildRecent;
-            HideOrbOnCaptureCheck.IsChecked = capture.HideOrbOnCapture;
-            HideOrbOnRecordCheck.IsChecked = capture.HideOrbOnRecord;
             RebuildRecent();
         }
 
@@ -118,6 +116,9 @@ public partial class HubWindow : Window
         AccentPicker.Cancelled += () => AccentPopup.IsOpen = false;
 
         _syncing = true;
+        HideOrbOnCaptureCheck.IsChecked = capture?.HideOrbOnCapture ?? appConfig.CaptureHideOrbOnCapture;
+        HideOrbOnRecordCheck.IsChecked = capture?.HideOrbOnRecord ?? appConfig.CaptureHideOrbOnRecord;
+        PinToggle.IsChecked = appConfig.TempsPinned;
         DarkThemeRadio.IsChecked = !IsLight;
         LightThemeRadio.IsChecked = IsLight;
         OpacitySlider.Value = Math.Clamp(double.IsFinite(appConfig.HubOpacity) ? appConfig.HubOpacity : 0.85, 0.35, 1);
