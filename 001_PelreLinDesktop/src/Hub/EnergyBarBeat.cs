@@ -100,9 +100,14 @@ public static class EnergyBarBeat
     {
         SetStrength(d, 0);
         var state = States.GetOrCreateValue(d);
-        state.Envelope = 0;
         state.LastRaw = 0;
         state.Flux = 0;
+        Rest(d, state);
+    }
+
+    private static void Rest(DependencyObject d, BeatState state)
+    {
+        state.Envelope = 0;
         state.Climax = 0;
         SetFillOpacity(d, 1.0);
         SetGlowOpacity(d, 0.0);
@@ -141,14 +146,7 @@ public static class EnergyBarBeat
         // slow release does not leave a faint glow hanging for ever.
         if (shown < 0.01)
         {
-            state.Envelope = 0;
-            state.Climax = 0;
-            SetFillOpacity(d, 1.0);
-            SetGlowOpacity(d, 0.0);
-            SetGlowBlur(d, 0);
-            SetWaveAmplitude(d, 0);
-            SetTrembleX(d, 0);
-            SetTrembleY(d, 0);
+            Rest(d, state);
             return;
         }
 
