@@ -68,14 +68,9 @@ public partial class AccountLoginWindow : Window
     {
         if (_config == null || _configService == null)
             return;
-        var dialog = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = "选择头像",
-            Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp",
-        };
-        if (dialog.ShowDialog(this) != true)
+        if (HubSkinBackgroundStore.PickImage(this, "选择头像") is not { } path)
             return;
-        _config.HubAvatarPath = dialog.FileName;
+        _config.HubAvatarPath = path;
         _configService.Save(_config);
         _onProfileChanged?.Invoke();
     }

@@ -503,14 +503,9 @@ public partial class HubWindow : Window
 
     private void PickPhoto()
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = "选择照片",
-            Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp",
-        };
-        if (dialog.ShowDialog(this) != true)
+        if (HubSkinBackgroundStore.PickImage(this, "选择照片") is not { } path)
             return;
-        _appConfig.HubAvatarPath = dialog.FileName;
+        _appConfig.HubAvatarPath = path;
         _appConfig.HubSkin = HubSkinTheme.PhotoId;
         SaveAppearance();
         StoreTab.RefreshProfileAvatar();

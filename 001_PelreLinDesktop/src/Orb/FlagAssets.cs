@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using PelreLin.Desktop.Hub;
 
 namespace PelreLin.Desktop.Orb;
 
@@ -118,25 +119,8 @@ internal static class FlagAssets
         return new TextBackdrop(mean, lumas.Average(l => (l - mean) * (l - mean)));
     }
 
-    private static BitmapSource? Load(string code)
-    {
-        if (!Exists(code))
-            return null;
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(PathOf(code));
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    private static BitmapSource? Load(string code) =>
+        Exists(code) ? HubSkinBackgroundStore.TryLoad(PathOf(code), 0) as BitmapSource : null;
 
     private static Pixels? PixelsOf(string code)
     {
