@@ -11,6 +11,6 @@ public sealed class CaptureHistoryItem
     /// Stored in UTC; convert to local time only for display.
     /// </summary>
     public required DateTime CreatedUtc { get; init; }
-    /// <summary>"shot"、"record" 或 "longshot"。</summary>
+    /// <summary>"image" 或 "video"。</summary>
     public required string Kind { get; init; }
 }

@@ -50,34 +50,34 @@ public partial class RecordingHistoryWindow : Window
         HeadBar.BorderBrush = Shell.BorderBrush;
         var fg = new SolidColorBrush(light ? Color.FromRgb(0x0F, 0x17, 0x2A) : Color.FromRgb(0xF8, 0xFA, 0xFC));
         TitleText.Foreground = fg;
-        List.Foreground = fg;
+        HistoryList.Foreground = fg;
         DeleteFilesCheck.Foreground = fg;
     }
 
     /// <summary>Selects the entry with that path (ignoring case), else the first, and loads it.</summary>
     public void SelectPath(string? path)
     {
-        var entries = List.Items.Cast<Entry>().ToList();
+        var entries = HistoryList.Items.Cast<Entry>().ToList();
         var match = entries.FirstOrDefault(e => path != null && string.Equals(e.Path, path, StringComparison.OrdinalIgnoreCase))
                     ?? entries.FirstOrDefault();
-        List.SelectedItem = match;
+        HistoryList.SelectedItem = match;
         if (match != null)
-            List.ScrollIntoView(match);
+            HistoryList.ScrollIntoView(match);
     }
 
     private void OnHistoryChanged() => Dispatcher.BeginInvoke(Refresh);
 
     private void Refresh()
     {
-        var selected = (List.SelectedItem as Entry)?.Path;
-        List.ItemsSource = _service.History
+        var selected = (HistoryList.SelectedItem as Entry)?.Path;
+        HistoryList.ItemsSource = _service.History
             .Where(i => i.Kind == "record" || CaptureService.IsVideoPath(i.Path))
             .OrderByDescending(i => i.CreatedUtc)
             .Select(i => new Entry(i.Path, i.Name, $"{i.CreatedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss} · {SizeText(i.Path)}"))
             .ToList();
-        EmptyText.Visibility = List.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        EmptyText.Visibility = HistoryList.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         SelectPath(selected ?? _loadedPath);
-        if (List.Items.Count == 0)
+        if (HistoryList.Items.Count == 0)
             ReleasePlayer();
     }
 
@@ -96,7 +96,7 @@ public partial class RecordingHistoryWindow : Window
 
     private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (List.SelectedItem is Entry entry && entry.Path != _loadedPath)
+        if (HistoryList.SelectedItem is Entry entry && entry.Path != _loadedPath)
             Load(entry.Path);
     }
 
@@ -188,17 +188,17 @@ public partial class RecordingHistoryWindow : Window
         TimeText.Text = $"{Player.Position:mm\\:ss} / {total:mm\\:ss}";
     }
 
-    private IEnumerable<string> SelectedPaths() => List.SelectedItems.Cast<Entry>().Select(e => e.Path).ToList();
+    private IEnumerable<string> SelectedPaths() => HistoryList.SelectedItems.Cast<Entry>().Select(e => e.Path).ToList();
 
     private void OnOpenExternalClick(object sender, RoutedEventArgs e)
     {
-        if (List.SelectedItem is Entry entry)
+        if (HistoryList.SelectedItem is Entry entry)
             _service.OpenItemExternal(entry.Path);
     }
 
     private void OnRevealClick(object sender, RoutedEventArgs e)
     {
-        if (List.SelectedItem is Entry entry)
+        if (HistoryList.SelectedItem is Entry entry)
             _service.RevealInExplorer(entry.Path);
     }
 

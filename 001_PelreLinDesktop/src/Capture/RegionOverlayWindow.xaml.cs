@@ -339,7 +339,7 @@ public partial class RegionOverlayWindow : Window
         _mode = mode;
         Toolbar.Visibility = Visibility.Collapsed;
         RecordBar.Visibility = Visibility.Collapsed;
-        EditHost.Visibility = Visibility.Collapsed;
+        EditFrame.Visibility = Visibility.Collapsed;
         if (_sel.IsEmpty)
             return;
         switch (mode)
@@ -366,9 +366,11 @@ public partial class RegionOverlayWindow : Window
         _crop = FrozenDesktop != null
             ? ScreenGrab.CropFromVirtual(FrozenDesktop, FrozenDesktopBounds, region)
             : ScreenGrab.CaptureRegion(region);
-        Place(EditHost, _sel);
+        Place(EditFrame, _sel);
         _surface.SetSource(_crop, region, new Rect(0, 0, _sel.Width, _sel.Height));
-        EditHost.Visibility = Visibility.Visible;
+        OcrOverlay.Clear();
+        OcrPanelHost.Visibility = Visibility.Collapsed;
+        EditFrame.Visibility = Visibility.Visible;
         Toolbar.Visibility = Visibility.Visible;
         if (!_toolbarMoved)
             DockBar(Toolbar);
@@ -540,7 +542,7 @@ public partial class RegionOverlayWindow : Window
         ModeBar.Visibility = Visibility.Collapsed;
         RecordBar.Visibility = Visibility.Collapsed;
         Toolbar.Visibility = Visibility.Collapsed;
-        EditHost.Visibility = Visibility.Collapsed;
+        EditFrame.Visibility = Visibility.Collapsed;
         SizeLabel.Visibility = Visibility.Collapsed;
         OcrPanelHost.Visibility = Visibility.Collapsed;
         Cursor = Cursors.Arrow;
