@@ -94,7 +94,7 @@ public class FenceServiceRulesTests
         var layout = PelreLin.Desktop.Fences.FenceService.LoadLayout(store);
 
         Assert.Equal("classic", layout.Preset);
-        Assert.Contains("apps", layout.EnabledGroups);
+        Assert.Empty(layout.EnabledGroups);
         Assert.Empty(layout.Fences.Single().ItemPaths);
         File.Delete(store.FilePath);
     }

@@ -15,7 +15,7 @@ namespace PelreLin.Desktop.Fences;
 public sealed class DoubleSpaceFenceHotkey : IDisposable
 {
     private const int WhKeyboardLl = 13;
-    private const int WmKeyDown = 0x0100, WmKeyUp = 0x0101, WmSysKeyDown = 0x0104;
+    private const int WmKeyDown = 0x0100, WmKeyUp = 0x0101, WmSysKeyDown = 0x0104, WmSysKeyUp = 0x0105;
     private const int VkSpace = 0x20, VkControl = 0x11, VkMenu = 0x12, VkLWin = 0x5B, VkRWin = 0x5C;
 
     private readonly Dispatcher _dispatcher;
@@ -56,7 +56,7 @@ public sealed class DoubleSpaceFenceHotkey : IDisposable
         if (code >= 0 && Marshal.ReadInt32(lParam) == VkSpace)
         {
             var message = wParam.ToInt32();
-            if (message == WmKeyUp)
+            if (message == WmKeyUp || message == WmSysKeyUp)
             {
                 _spaceDown = false;
             }
