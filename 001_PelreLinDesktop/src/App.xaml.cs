@@ -87,6 +87,8 @@ public partial class App : System.Windows.Application
         _log = new LoggingService();
         _config = new ConfigService(_log);
         _appConfig = _config.Load();
+        // The Hub* brushes follow the saved theme before any window uses them.
+        HubWindow.ApplyPalette(_appConfig);
         // If autostart is registered while the config says off, the config adopts the registry
         // state. Apply below then rewrites the entry with the current exe path.
         if (!_appConfig.StartWithWindows && AutostartService.IsEnabled())

@@ -12,6 +12,7 @@ public class HubServicesTests
 
     private static void Reset(params string[] files)
     {
+        Directory.CreateDirectory(AppData);
         foreach (var f in files) File.Delete(Path.Combine(AppData, f));
     }
 
@@ -45,7 +46,7 @@ public class HubServicesTests
     }
 
     [Fact]
-    public void Store_MigratesFencesFromExistingLayout()
+    public void Store_MigratesFencesFromExistingLayout_OnlyOnce()
     {
         Reset("store.json");
         var log = new LoggingService();
@@ -56,7 +57,11 @@ public class HubServicesTests
         Assert.False(store.IsInstalled("desktop-fences"));
         Assert.True(store.TryMigrateDesktopFencesFromLayout());
         Assert.True(store.IsInstalled("desktop-fences"));
-        Assert.False(store.TryMigrateDesktopFencesFromLayout());
+        Assert.True(store.Uninstall("desktop-fences"));
+
+        var restarted = new StoreService(log);
+        Assert.False(restarted.TryMigrateDesktopFencesFromLayout());
+        Assert.False(restarted.IsInstalled("desktop-fences"));
         File.Delete(layoutStore.FilePath);
     }
 

@@ -30,28 +30,32 @@ public partial class HubWindow : Window
         ("settings", "设置", null),
     ];
 
-    /// <summary>The Hub* brushes: dark value, light value, and whether the light one takes the skin tint.</summary>
-    private static readonly (string Key, string Dark, string Light, bool Tint)[] Palette =
+    /// <summary>
+    /// The Hub* brushes: light value, and whether it takes the skin tint. The dark values are
+    /// App.xaml's, kept the first time the palette is applied.
+    /// </summary>
+    private static readonly (string Key, string Light, bool Tint)[] Palette =
     [
-        ("HubFg", "#E4E4E7", "#1E293B", false),
-        ("HubFgStrong", "#FAFAFA", "#0F172A", false),
-        ("HubFgMuted", "#A1A1AA", "#64748B", false),
-        ("HubHintFg", "#71717A", "#94A3B8", false),
-        ("HubCardBg", "#14FFFFFF", "#CCFFFFFF", true),
-        ("HubCardHoverBg", "#24FFFFFF", "#E6F1F5F9", true),
-        ("HubCardBorder", "#22FFFFFF", "#1A0F172A", false),
-        ("HubInputBg", "#1AFFFFFF", "#E6FFFFFF", true),
-        ("HubProgressTrack", "#26FFFFFF", "#1A0F172A", false),
-        ("HubDanger", "#F87171", "#DC2626", false),
-        ("HubBadgeInstalledBg", "#2622C55E", "#1A16A34A", false),
-        ("HubBadgeInstalledFg", "#4ADE80", "#15803D", false),
-        ("HubBadgeSoonBg", "#26A1A1AA", "#1A64748B", false),
-        ("HubBadgeSoonFg", "#A1A1AA", "#64748B", false),
-        ("HubBadgeUpdateBg", "#26F59E0B", "#1AD97706", false),
-        ("HubBadgeUpdateFg", "#FBBF24", "#B45309", false),
-        ("HubBadgeFreeBg", "#263B82F6", "#1A2563EB", false),
-        ("HubBadgeFreeFg", "#60A5FA", "#1D4ED8", false),
+        ("HubFg", "#1E293B", false),
+        ("HubFgStrong", "#0F172A", false),
+        ("HubFgMuted", "#64748B", false),
+        ("HubHintFg", "#94A3B8", false),
+        ("HubCardBg", "#CCFFFFFF", true),
+        ("HubCardHoverBg", "#E6F1F5F9", true),
+        ("HubCardBorder", "#1A0F172A", false),
+        ("HubInputBg", "#E6FFFFFF", true),
+        ("HubProgressTrack", "#1A0F172A", false),
+        ("HubDanger", "#DC2626", false),
+        ("HubBadgeInstalledBg", "#1A16A34A", false),
+        ("HubBadgeInstalledFg", "#15803D", false),
+        ("HubBadgeSoonBg", "#1A64748B", false),
+        ("HubBadgeSoonFg", "#64748B", false),
+        ("HubBadgeUpdateBg", "#1AD97706", false),
+        ("HubBadgeUpdateFg", "#B45309", false),
+        ("HubBadgeFreeBg", "#1A2563EB", false),
+        ("HubBadgeFreeFg", "#1D4ED8", false),
     ];
+    private static Dictionary<string, Color>? _darkPalette;
 
     private readonly LoggingService _log;
     private readonly ConfigService _config;
@@ -92,14 +96,23 @@ public partial class HubWindow : Window
         DesktopTab.OrganizeWithOrbChanged += () => DesktopOrganizeWithOrbChanged?.Invoke();
         if (store != null)
         {
-            StoreTab.Attach(store, account, appConfig, config, () => ConfigChanged?.Invoke());
+            StoreTab.Attach(store, account, appConfig, config, () =>
+            {
+                ApplyTheme();
+                ConfigChanged?.Invoke();
+            });
             store.Changed += RebuildNav;
         }
         StoreTab.OpenModuleRequested += tab => SelectTab(tab);
         if (codex != null)
             CodexTab.Attach(codex, relay);
         if (relay != null)
+        {
             RelayTab.Attach(relay);
+            // The pool's banner also follows the pool's own connect and disconnect.
+            if (codex != null)
+                codex.Changed += () => RelayTab.Attach(relay);
+        }
         if (capture != null)
         {
             capture.HistoryChanged += RebuildRecent;
@@ -307,8 +320,11 @@ public partial class HubWindow : Window
         CapturePage.Visibility = Show(tab == "capture");
         TimerTab.Visibility = Show(tab == "timer");
         CodexTab.Visibility = Show(tab == "codex");
-        RelayTab.Visibility = Show(tab == "relay");
+        RelayPage.Visibility = Show(tab == "relay");
         RegTab.Visibility = Show(tab == "reg");
+        // The timer's keys (Space, L, R) need the panel focused once it is shown.
+        if (tab == "timer")
+            TimerTab.Focus();
         _syncing = true;
         foreach (var (key, button) in _nav)
             button.IsChecked = key == tab;
@@ -538,14 +554,15 @@ public partial class HubWindow : Window
     }
 
     /// <summary>Re-colours the Hub* brushes of the application, so every panel and window follows.</summary>
-    private void ApplyTheme()
+    public static void ApplyPalette(AppConfig config)
     {
-        var light = IsLight;
-        var skin = HubSkinTheme.FromConfig(_appConfig);
+        var light = string.Equals(config.HubTheme, "light", StringComparison.OrdinalIgnoreCase);
+        var skin = HubSkinTheme.FromConfig(config);
         var resources = Application.Current.Resources;
-        foreach (var (key, dark, lightHex, tint) in Palette)
+        _darkPalette ??= Palette.ToDictionary(p => p.Key, p => ((SolidColorBrush)resources[p.Key]).Color);
+        foreach (var (key, lightHex, tint) in Palette)
         {
-            var c = (Color)ColorConverter.ConvertFromString(light ? lightHex : dark);
+            var c = light ? (Color)ColorConverter.ConvertFromString(lightHex) : _darkPalette[key];
             if (light && tint)
             {
                 var (r, g, b) = HubSkinTheme.TintRgb(c.R, c.G, c.B, skin);
@@ -560,8 +577,11 @@ public partial class HubWindow : Window
             (byte)(accent.R + (255 - accent.R) * 0.4), (byte)(accent.G + (255 - accent.G) * 0.4), (byte)(accent.B + (255 - accent.B) * 0.4)));
         resources["HubStoreSubtabActiveBorder"] = new SolidColorBrush(accent);
         resources["CardBorderColor"] = light ? Color.FromArgb(0x1A, 0x0F, 0x17, 0x2A) : Color.FromArgb(0x22, 0xFF, 0xFF, 0xFF);
+    }
 
-        HeadBar.BorderBrush = (Brush)resources["HubCardBorder"];
+    private void ApplyTheme()
+    {
+        ApplyPalette(_appConfig);
         var photo = HubSkinTheme.IsPhoto(_appConfig.HubSkin) ? HubSkinBackgroundStore.TryLoad(_appConfig.HubAvatarPath, 1280) : null;
         PhotoBackground.Source = photo;
         PhotoBackground.Visibility = photo != null ? Visibility.Visible : Visibility.Collapsed;

@@ -126,8 +126,8 @@ public static class MusicBeatService
     }
 
     /// <summary>
-    /// Magnitude per band (sum over the FFT bins in the band's frequency range) of a mono frame
-    /// whose length is a power of two.
+    /// Magnitude per band (mean over the FFT bins in the band's frequency range, so a narrow bass
+    /// band weighs as much as a wide treble one) of a mono frame whose length is a power of two.
     /// </summary>
     internal static float[] ComputeBands(float[] mono, int sampleRate)
     {
@@ -142,6 +142,7 @@ public static class MusicBeatService
         FastFourierTransform.FFT(true, m, data);
 
         var bands = new float[BandCount];
+        var bins = new int[BandCount];
         var binHz = sampleRate / (double)n;
         for (var bin = 1; bin < n / 2; bin++)
         {
@@ -150,7 +151,10 @@ public static class MusicBeatService
             if (band < 0 || band >= BandCount)
                 continue;
             bands[band] += MathF.Sqrt(data[bin].X * data[bin].X + data[bin].Y * data[bin].Y);
+            bins[band]++;
         }
+        for (var band = 0; band < BandCount; band++)
+            bands[band] /= Math.Max(1, bins[band]);
         return bands;
     }
 

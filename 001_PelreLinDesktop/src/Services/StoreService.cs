@@ -44,6 +44,8 @@ public sealed class StoreService
         new() { Id = "pc-build", Name = "装机助手", HubTab = "pc-build", Category = "productivity", ComingSoon = true, Embedded = false, Tagline = "硬件清单与装机建议" },
     ];
 
+    private const string FencesMigratedKey = "migrated.desktop-fences";
+
     private readonly LoggingService _log;
     private readonly SynchronizationContext? _context;
     private readonly string _path;
@@ -105,18 +107,22 @@ public sealed class StoreService
         _ => permission,
     };
 
-    /// <summary>Fences made before the store existed keep being restored: record the module once.</summary>
+    /// <summary>
+    /// Fences made before the store existed keep being restored: record the module once. That the
+    /// migration has run is kept in store.json too, so an uninstall is not undone at the next start.
+    /// </summary>
     public bool TryMigrateDesktopFencesFromLayout()
     {
-        if (_installed.ContainsKey("desktop-fences"))
+        if (!_installed.TryAdd(FencesMigratedKey, "1"))
             return false;
-        var layout = new FenceLayoutStore(_log).Load();
-        if (layout.Fences is not { Count: > 0 })
-            return false;
-        _installed["desktop-fences"] = GetView("desktop-fences")!.Module.LatestVersion;
-        _log.Info("Store: desktop-fences migrated from an existing fence layout");
+        var migrate = !_installed.ContainsKey("desktop-fences") && new FenceLayoutStore(_log).Load().Fences is { Count: > 0 };
+        if (migrate)
+        {
+            _installed["desktop-fences"] = GetView("desktop-fences")!.Module.LatestVersion;
+            _log.Info("Store: desktop-fences migrated from an existing fence layout");
+        }
         SaveAndNotify();
-        return true;
+        return migrate;
     }
 
     /// <summary>Screen capture is a built-in tab now: drop an old install record of it.</summary>
