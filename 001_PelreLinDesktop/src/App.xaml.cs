@@ -131,6 +131,7 @@ public partial class App : System.Windows.Application
         _orb.OpenHubRequested += () => OpenHub();
         _orb.CaptureHotkeyRequested += OnCaptureHotkey;
         _orb.StopRecordingRequested += () => _ = StopCaptureRecordingAsync();
+        _orb.AppearanceChanged += OnOrbAppearanceChanged;
         // The update check is queued at idle priority and waits a further 2.5 s, so startup
         // windows appear first.
         _ = Dispatcher.InvokeAsync(RunStartupUpdateCheckAsync, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -758,6 +759,17 @@ public partial class App : System.Windows.Application
         _hub?.ApplyMusicBeatVisual();
         _capture?.ApplyHistoryTheme();
         _trayMenu?.ApplyChrome(_appConfig);
+    }
+
+    /// <summary>A skin or flag picked on the orb: the hub picker's path, then the flag's wallpaper.</summary>
+    private void OnOrbAppearanceChanged()
+    {
+        if (_hub != null)
+            _hub.ApplyTheme();
+        else if (_appConfig != null)
+            HubWindow.ApplyPalette(_appConfig);
+        OnHubConfigChanged();
+        ApplyFlagWallpaperForOrb();
     }
 
     private void OnAudioOutputStateChanged(AudioOutputState state)

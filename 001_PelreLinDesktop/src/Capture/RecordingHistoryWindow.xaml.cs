@@ -40,7 +40,7 @@ public partial class RecordingHistoryWindow : Window
         var config = _service.Config;
         var light = string.Equals(config?.HubTheme, "light", StringComparison.OrdinalIgnoreCase);
         var t = (Math.Clamp(config != null && double.IsFinite(config.HubOpacity) ? config.HubOpacity : 0.85, 0.35, 1) - 0.35) / 0.65;
-        var skin = HubSkinTheme.FromConfig(config!);
+        var skin = HubSkinTheme.FromConfig(config);
         var alpha = (byte)Math.Round(140 + 115 * t);
         var (r, g, b) = light ? HubSkinTheme.TintRgb(248, 250, 252, skin) : HubSkinTheme.TintRgb(18, 20, 26, skin);
         var (hr, hg, hb) = light ? HubSkinTheme.TintRgb(255, 255, 255, skin) : HubSkinTheme.TintRgb(12, 14, 20, skin);

@@ -94,7 +94,7 @@ public static class HubSkinTheme
     /// <summary>
     /// A null config resolves to the default skin.
     /// </summary>
-    public static Skin FromConfig(Services.AppConfig cfg) =>
+    public static Skin FromConfig(Services.AppConfig? cfg) =>
         Resolve(cfg?.HubSkin, cfg?.HubSkinCustomAccent);
 
     public static string NormalizeId(string? id)

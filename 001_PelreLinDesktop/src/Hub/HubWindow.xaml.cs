@@ -579,7 +579,8 @@ public partial class HubWindow : Window
         resources["CardBorderColor"] = light ? Color.FromArgb(0x1A, 0x0F, 0x17, 0x2A) : Color.FromArgb(0x22, 0xFF, 0xFF, 0xFF);
     }
 
-    private void ApplyTheme()
+    /// <summary>The palette, the photo background and the shell, from the shared config.</summary>
+    public void ApplyTheme()
     {
         ApplyPalette(_appConfig);
         var photo = HubSkinTheme.IsPhoto(_appConfig.HubSkin) ? HubSkinBackgroundStore.TryLoad(_appConfig.HubAvatarPath, 1280) : null;

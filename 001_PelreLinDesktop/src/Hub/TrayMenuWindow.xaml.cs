@@ -24,7 +24,7 @@ public partial class TrayMenuWindow : Window
     public void ApplyChrome(AppConfig? config)
     {
         _light = string.Equals(config?.HubTheme, "light", StringComparison.OrdinalIgnoreCase);
-        _accent = HubSkinTheme.FromConfig(config!).Accent;
+        _accent = HubSkinTheme.FromConfig(config).Accent;
     }
 
     /// <summary>At the cursor, kept inside the work area, topmost and activated.</summary>
