@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -28,7 +29,8 @@ internal static class InstallService
         string setupExe, string installDir, bool desktopShortcut, bool autostart, IProgress<double> progress)
     {
         // NSIS wants /D last and unquoted, even when the path has spaces.
-        var psi = new ProcessStartInfo(setupExe, "/S /D=" + installDir) { UseShellExecute = false };
+        // Shell execute, so a setup whose manifest asks for elevation gets the UAC prompt.
+        var psi = new ProcessStartInfo(setupExe, "/S /D=" + installDir) { UseShellExecute = true };
         using var process = Process.Start(psi)
             ?? throw new InvalidOperationException(WizardStrings.CannotStartSetup);
 
@@ -115,7 +117,10 @@ internal static class InstallService
         var failed = new List<string>();
         await Task.Run(() =>
         {
-            var self = Environment.ProcessPath;
+            // The running wizard cannot delete its own exe, nor its own loaded assembly (the
+            // published wizard is framework-dependent, so its dll sits beside the exe).
+            var self = new[] { Environment.ProcessPath, typeof(InstallService).Assembly.Location }
+                .Where(p => !string.IsNullOrEmpty(p)).Select(p => Path.GetFullPath(p!)).ToList();
             var files = Directory.Exists(installDir)
                 ? Directory.GetFiles(installDir, "*", SearchOption.AllDirectories)
                 : Array.Empty<string>();
@@ -123,8 +128,7 @@ internal static class InstallService
             for (int i = 0; i < files.Length; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // The running wizard cannot delete its own exe.
-                if (self is not null && string.Equals(Path.GetFullPath(files[i]), Path.GetFullPath(self), StringComparison.OrdinalIgnoreCase))
+                if (self.Any(p => string.Equals(Path.GetFullPath(files[i]), p, StringComparison.OrdinalIgnoreCase)))
                     continue;
                 try { File.Delete(files[i]); }
                 catch { failed.Add(files[i]); }
@@ -173,7 +177,7 @@ internal static class InstallService
         }, cancellationToken).ConfigureAwait(false);
 
         if (failed.Count > 0)
-            throw new IOException(WizardStrings.UninstallPartial + "\n" + string.Join("\n", failed));
+            throw new IOException(string.Join("\n", failed));
 
         void TryDeleteEmptyDir(string dir)
         {

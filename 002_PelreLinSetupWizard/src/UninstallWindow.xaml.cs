@@ -108,7 +108,7 @@ public partial class UninstallWindow : Window
         {
             ErrorText.Text = ex.Message;
             ErrorText.Visibility = Visibility.Visible;
-            DoneText.Text = "卸载过程中出现问题，部分文件可能仍保留。";
+            DoneText.Text = WizardStrings.UninstallPartial;
             _step = 4;
         }
         finally

@@ -1,12 +1,14 @@
 // Stand-in for the outside servers PelreLin talks to, which cannot be had here: the account server
-// (sign-in), the update server, and an OpenAI-compatible relay gateway. It serves only the routes
-// the program calls, on 127.0.0.1, with users kept in memory.
+// (sign-in), the update server, an OpenAI-compatible relay gateway and the flag wallpaper host. It
+// serves only the routes the program calls, on 127.0.0.1, with users kept in memory.
 //
-//   dotnet run --project stubs/StandInServer -- --port 5080 --version 0.2.0 --installer PelreLin-Setup.exe
+//   dotnet run --project stubs/StandInServer -- --port 5080 --version 0.2.0 --installer "$PWD/PelreLin-Setup.exe"
 //          --relay-key sk-test --models gpt-4o,gpt-4o-mini --quota-total-usd 20 --quota-used-usd 5
+//          --wallpapers "$PWD/wallpapers"
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
+using Microsoft.Extensions.FileProviders;
 
 namespace PelreLin.StandInServer;
 
@@ -37,6 +39,10 @@ public static class StandIn
         var models = (config["models"] ?? "gpt-4o-mini").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var quotaTotal = double.Parse(config["quota-total-usd"] ?? "0", CultureInfo.InvariantCulture);
         var quotaUsed = double.Parse(config["quota-used-usd"] ?? "0", CultureInfo.InvariantCulture);
+
+        // The flag wallpaper host: <code>.jpg|.jpeg|.png|.webp and an optional manifest.json.
+        if (config["wallpapers"] is { } wallpapers)
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Path.GetFullPath(wallpapers)), RequestPath = "/wallpapers" });
 
         IResult Detail(int status, string detail) => Results.Json(new { detail }, statusCode: status);
 

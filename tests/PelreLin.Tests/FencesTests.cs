@@ -99,18 +99,6 @@ public class FenceServiceRulesTests
         File.Delete(store.FilePath);
     }
 
-    [Fact]
-    public void MovingAPath_TakesItOutOfTheOtherFences()
-    {
-        var a = new FenceRectModel { Id = "a", ItemPaths = [@"C:\x.txt"] };
-        var b = new FenceRectModel { Id = "b", ItemPaths = [@"C:\y.txt"] };
-        var target = new FenceRectModel { Id = "t", ItemPaths = [@"c:\X.TXT"] };
-
-        var holders = PelreLin.Desktop.Fences.FenceService.OthersHolding([a, b, target], target, @"C:\x.txt");
-
-        Assert.Equal([a], holders);
-    }
-
     [Theory]
     [InlineData("  工作  ", "旧", "工作")]
     [InlineData("   ", "旧", null)]

@@ -31,16 +31,32 @@ public class SetupWizardTests
         Assert.Equal(string.Format(WizardStrings.MissingExeFmt, SetupPaths.ExeName), ex.Message);
     }
 
+    private static string Setup(string script)
+    {
+        var setup = Path.Combine(TestHome.NewDir(), "setup.exe");
+        File.WriteAllText(setup, "#!/bin/sh\n" + script + "\n");
+        File.SetUnixFileMode(setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return setup;
+    }
+
+    [Fact]
+    public async Task SilentSetup_GetsSilentSwitchAndFolder_AndReportsDone()
+    {
+        var record = Path.Combine(TestHome.NewDir(), "args.txt");
+        var target = TestHome.NewDir();
+        var progress = new ProgressLog();
+
+        await InstallService.RunSilentNsisAsync(Setup($"echo \"$@\" > '{record}'"), target, false, false, progress);
+
+        Assert.Equal($"/S /D={target}", File.ReadAllText(record).Trim());
+        Assert.Equal(100, progress.Values[^1]);
+    }
+
     [Fact]
     public async Task SilentSetup_NonZeroExit_Fails()
     {
-        var dir = TestHome.NewDir();
-        var setup = Path.Combine(dir, "setup.exe");
-        File.WriteAllText(setup, "#!/bin/sh\nexit 3\n");
-        File.SetUnixFileMode(setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => InstallService.RunSilentNsisAsync(
-            setup, TestHome.NewDir(), false, false, new ProgressLog()));
+            Setup("exit 3"), TestHome.NewDir(), false, false, new ProgressLog()));
         Assert.Equal(string.Format(WizardStrings.InstallExitCodeFmt, 3), ex.Message);
     }
 

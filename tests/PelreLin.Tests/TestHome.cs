@@ -8,7 +8,8 @@ namespace PelreLin.Tests;
 
 /// <summary>
 /// Points HOME and the XDG folders at one temporary folder before any test runs, so the code's
-/// %AppData% / %LocalAppData% paths never touch the real profile.
+/// %AppData% / %LocalAppData% paths never touch the real profile. Windows ignores these variables,
+/// so there the tests refuse to run.
 /// </summary>
 internal static class TestHome
 {
@@ -17,6 +18,8 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
+        if (OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The tests run on Linux or macOS: on Windows they would touch the real profile.");
         Root = Path.Combine(Path.GetTempPath(), "pelrelin-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
         // GetFolderPath answers "" for a folder that does not exist, so they are made here.
