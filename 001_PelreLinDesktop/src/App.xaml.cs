@@ -902,8 +902,9 @@ public partial class App : System.Windows.Application
         }
         finally
         {
-            // A cancelled run clears its busy toast here, because the catch above shows nothing.
-            if (ct.IsCancellationRequested)
+            // A cancelled run clears its busy toast here, because the catch above shows nothing,
+            // unless a newer run has started and shows its own.
+            if (ct.IsCancellationRequested && _orbWallpaperCts?.Token == ct)
                 GlassChrome.DismissToast();
         }
     }

@@ -495,6 +495,7 @@ public static class CaptureAnnotationRenderer
         // zero length below.
         if (length < 0.5)
         {
+            ctx.Close();
             geometry.Freeze();
             return geometry;
         }
@@ -552,6 +553,7 @@ public static class CaptureAnnotationRenderer
             isStroked: true,
             isSmoothJoin: true);
 
+        ctx.Close();
         geometry.Freeze();
         return geometry;
     }

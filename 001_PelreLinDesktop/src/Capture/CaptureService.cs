@@ -212,12 +212,13 @@ public sealed class CaptureService : IDisposable
             return;
         }
 
-        // The tick timer stops before the await, so no tick reports a recorder that is shutting
-        // down or already disposed.
+        // The tick timer stops and the field is cleared before the await, so no tick, and no
+        // second stop, reaches a recorder that is shutting down or already disposed.
         _recTimer.Stop();
-        var path = await _recorder.StopAsync();
-        _recorder.Dispose();
+        var recorder = _recorder;
         _recorder = null;
+        var path = await recorder.StopAsync();
+        recorder.Dispose();
         RecordingStateChanged?.Invoke(false, TimeSpan.Zero);
         _overlay?.OnRecordingTick(false, TimeSpan.Zero);
         RestoreOrb();

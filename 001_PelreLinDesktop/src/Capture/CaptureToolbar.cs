@@ -268,7 +268,7 @@ public partial class CaptureToolbar : UserControl
         RefreshAll();
     }
 
-    private void RefreshSubMenu()
+    private void RefreshSubMenu(bool openColorPalette = false)
     {
         if (_openSubMenu == null)
         {
@@ -284,10 +284,9 @@ public partial class CaptureToolbar : UserControl
         SubMenuContent.Children.Clear();
         SubMenuContent.Orientation = Orientation.Horizontal;
         _colorTrigger = null;
-        // Any rebuild closes the palette. A trigger click flips the flag again right after the
-        // rebuild that follows it, so toggling goes through this method and then AddColorTrigger
-        // reads the new value.
-        _openColorPalette = false;
+        // Any rebuild closes the palette, except the one a trigger click asks for with the flipped
+        // value, which AddColorTrigger and RefreshColorPopup then read.
+        _openColorPalette = openColorPalette;
 
         if (_openSubMenu == "text")
         {
@@ -492,11 +491,9 @@ public partial class CaptureToolbar : UserControl
         };
         trigger.Click += (_, _) =>
         {
-            // Compare the comment in RefreshSubMenu: because the rebuild clears _openColorPalette,
-            // the flag is flipped and then used by the rebuild. A later refresh from any other
-            // source leaves the palette closed.
-            _openColorPalette = !_openColorPalette;
-            RefreshSubMenu();
+            // Compare the comment in RefreshSubMenu: the rebuild takes the flipped flag. A later
+            // refresh from any other source leaves the palette closed.
+            RefreshSubMenu(!_openColorPalette);
         };
         _colorTrigger = trigger;
         row.Children.Add(trigger);

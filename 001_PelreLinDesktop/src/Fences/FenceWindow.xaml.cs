@@ -458,9 +458,9 @@ public partial class FenceWindow : Window
     private void ApplyCollapsed(bool animate)
     {
         BodyScroll.Visibility = _collapsed ? Visibility.Collapsed : Visibility.Visible;
-        // Collapsing hides the search bar but keeps the query, so expanding shows the same filter
-        // again.
-        if (_collapsed) SetFilterOpen(false, clearQuery: false);
+        // Collapsing hides the search bar but keeps it open with its query, so expanding shows the
+        // same filter again.
+        if (_collapsed) SetFilterOpen(_filterOpen, clearQuery: false);
         else if (_filterOpen) FilterBar.Visibility = Visibility.Visible;
         CollapseIcon.Data = _collapsed ? ChevronRight : ChevronDown;
         CollapseButton.ToolTip = _collapsed ? "展开" : "折叠";
@@ -844,6 +844,7 @@ public partial class FenceWindow : Window
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
             _iconDragOrigin = null;
+            _iconDidDrag = false;
             return;
         }
         _iconDragOrigin = e.GetPosition(this);

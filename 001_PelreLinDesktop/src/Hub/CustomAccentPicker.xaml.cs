@@ -160,7 +160,7 @@ public partial class CustomAccentPicker : UserControl
     {
         var color = HsvColor.ToRgb(_h, _s, 1);
         ValueTrack.Background = new LinearGradientBrush(
-            Colors.White,
+            Colors.Black,
             color,
             new Point(0, 0.5),
             new Point(1, 0.5));
@@ -204,7 +204,7 @@ public partial class CustomAccentPicker : UserControl
 
     private void OnSvMouseMove(object sender, MouseEventArgs e)
     {
-        if (!_svDragging)
+        if (!_svDragging || e.LeftButton != MouseButtonState.Pressed)
             return;
         UpdateSvFromPoint(e.GetPosition(SvCanvas));
     }

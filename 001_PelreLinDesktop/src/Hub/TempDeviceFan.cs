@@ -130,9 +130,9 @@ internal sealed class TempDeviceFan
         if (Math.Abs(scale - 1.0) < 0.01)
             return BladeData;
 
-        return
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"M{8.0 * scale},{8.0 * scale} L{8.2 * scale},{3.1 * scale} " +
-            $"C{9.3 * scale},{3.25 * scale} {9.95 * scale},{4.05 * scale} {9.75 * scale},{5.2 * scale} Z";
+            $"C{9.3 * scale},{3.25 * scale} {9.95 * scale},{4.05 * scale} {9.75 * scale},{5.2 * scale} Z");
     }
 
     private static Brush Brush(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;

@@ -41,6 +41,7 @@ public partial class TimerPanel : UserControl
     {
         // 让按键事件走过这支控件的 PreviewKeyDown 隧道（用于空格/L/R）。
         Focus();
+        SyncTicker();
         RefreshUi();
     }
 

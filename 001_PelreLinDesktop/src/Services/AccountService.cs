@@ -13,7 +13,7 @@ namespace PelreLin.Desktop.Services;
 /// <summary>PelreLin 账户：登录、会话与自动更新凭据。</summary>
 public sealed class AccountService
 {
-    public const string DefaultApiBase = "http://203.0.113.10/pelrelin/admin";
+    public const string DefaultApiBase = "https://203.0.113.10/pelrelin/admin";
     public const string ApiBaseEnv = "PELRELIN_ACCOUNT_API";
 
     private static readonly HttpClient Http = CreateDirectHttp(TimeSpan.FromSeconds(30));

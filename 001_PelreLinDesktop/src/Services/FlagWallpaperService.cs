@@ -131,11 +131,11 @@ internal static class FlagWallpaperService
                 localPath = FindBundled(code);
                 if (localPath is null)
                     localPath = FindFreshCache(code);
-                // Bundled images are checked for brokenness too. A rejected bundled file is
-                // deleted from the install folder.
+                // Bundled images are checked for brokenness too. A rejected bundled file is only
+                // passed over; a rejected cached file is deleted.
                 if (localPath is not null && IsBrokenWallpaper(localPath))
                 {
-                    TryDelete(localPath);
+                    if (FindBundled(code) is null) TryDelete(localPath);
                     localPath = null;
                 }
             }
@@ -662,7 +662,7 @@ internal static class FlagWallpaperService
         {
             return null;
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return null;
         }

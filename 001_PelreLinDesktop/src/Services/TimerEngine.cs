@@ -210,7 +210,8 @@ public sealed class TimerEngine
         if (double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var total) && !s.Contains(':'))
         {
             if (total < 0) return false;
-            duration = TimeSpan.FromSeconds(total);
+            try { duration = TimeSpan.FromSeconds(total); }
+            catch { return false; }
             return true;
         }
 

@@ -45,7 +45,7 @@ public sealed class UpdateCheckService
     public const string DefaultUpdateUrlEnv = "PELRELIN_UPDATE_URL";
 
     /// <summary>默认清单端点（登录账号后 Bearer 鉴权）。</summary>
-    public const string DefaultManifestUrl = "http://203.0.113.10/pelrelin/admin/api/update/check";
+    public const string DefaultManifestUrl = "https://203.0.113.10/pelrelin/admin/api/update/check";
 
     private readonly string _manifestUrl;
     private AccountService? _account;
