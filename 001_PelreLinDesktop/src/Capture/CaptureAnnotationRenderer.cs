@@ -85,7 +85,7 @@ public static class CaptureAnnotationRenderer
         // Blur radius is clamped here to 1..15, and BlurBitmap clamps it again to 1..8. Pixelation
         // blocks are at least 2 pixels.
         using var mosaicized = style == MosaicStyle.Blur
-            ? BlurBitmap(cropped, Math.Clamp(blockSize, 1, 15))
+            ? BlurBitmap(cropped, Math.Clamp(blockSize, CaptureAnnotationConstants.MosaicPixelMin, CaptureAnnotationConstants.MosaicPixelMax))
             : PixelateBitmap(cropped, Math.Max(2, blockSize));
 
         // Stretch.Fill maps the processed crop onto the whole display rectangle, whatever the

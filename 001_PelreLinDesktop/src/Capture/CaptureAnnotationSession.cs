@@ -20,8 +20,8 @@ public sealed class CaptureAnnotationSession
     public CaptureTool ActiveTool { get; set; }
     public bool ActiveFill { get; set; }
     public MosaicStyle MosaicStyle { get; set; }
-    public int MosaicPixel { get; set; } = 5;
-    public int MosaicBrushSize { get; set; } = 20;
+    public int MosaicPixel { get; set; } = CaptureAnnotationConstants.MosaicPixelDefault;
+    public int MosaicBrushSize { get; set; } = CaptureAnnotationConstants.MosaicBrushDefault;
 
     public CaptureToolStyleState ShapeStyle { get; } = new();
     public CaptureToolStyleState ArrowStyle { get; } = new();

@@ -28,8 +28,8 @@ public partial class CaptureToolbar : UserControl
     private string? _openSubMenu;
     private bool _openColorPalette;
     private FrameworkElement? _colorTrigger;
-    private int _mosaicPixel = 5;
-    private int _mosaicBrushSize = 20;
+    private int _mosaicPixel = CaptureAnnotationConstants.MosaicPixelDefault;
+    private int _mosaicBrushSize = CaptureAnnotationConstants.MosaicBrushDefault;
 
     public event Action<CaptureTool>? ToolChanged;
     public event Action<bool>? FillChanged;
@@ -133,7 +133,7 @@ public partial class CaptureToolbar : UserControl
         // The pixel size is clamped to 1 to 15, the same range as its slider. MosaicBrushSize has
         // no clamp, and the brush row highlights a button only when the value exactly equals one
         // of the MosaicBrushSizes entries.
-        set { _mosaicPixel = Math.Clamp(value, 1, 15); StyleChanged?.Invoke(); RefreshSubMenu(); }
+        set { _mosaicPixel = Math.Clamp(value, CaptureAnnotationConstants.MosaicPixelMin, CaptureAnnotationConstants.MosaicPixelMax); StyleChanged?.Invoke(); RefreshSubMenu(); }
     }
 
     public int MosaicBrushSize
@@ -394,7 +394,7 @@ public partial class CaptureToolbar : UserControl
 
         row.Children.Add(MakeLabel("像素"));
         var valueText = MakeValueText(_mosaicPixel.ToString());
-        var pixelSlider = MakeCompactSlider(1, 15, _mosaicPixel, snap: false);
+        var pixelSlider = MakeCompactSlider(CaptureAnnotationConstants.MosaicPixelMin, CaptureAnnotationConstants.MosaicPixelMax, _mosaicPixel, snap: false);
         pixelSlider.ValueChanged += (_, e) =>
         {
             // The mosaic slider does not snap, so the value is rounded here. Pixel size 7.6 is
@@ -429,14 +429,14 @@ public partial class CaptureToolbar : UserControl
         // The saved stroke is normalised to an integer from 1 to 16 and written back before the
         // slider is built, so the style never keeps a value the slider cannot show. A stored 0.4
         // becomes 1.
-        var stroke = Math.Clamp(Math.Round(style.Stroke), 1, 16);
+        var stroke = Math.Clamp(Math.Round(style.Stroke), CaptureAnnotationConstants.StrokeMin, CaptureAnnotationConstants.StrokeMax);
         style.Stroke = stroke;
         row.Children.Add(MakeLabel("粗细"));
         var valueText = MakeValueText(stroke.ToString("0"));
-        var slider = MakeCompactSlider(1, 16, stroke, snap: true);
+        var slider = MakeCompactSlider(CaptureAnnotationConstants.StrokeMin, CaptureAnnotationConstants.StrokeMax, stroke, snap: true);
         slider.ValueChanged += (_, e) =>
         {
-            var value = Math.Clamp(Math.Round(e.NewValue), 1, 16);
+            var value = Math.Clamp(Math.Round(e.NewValue), CaptureAnnotationConstants.StrokeMin, CaptureAnnotationConstants.StrokeMax);
             style.Stroke = value;
             valueText.Text = value.ToString("0");
             StyleChanged?.Invoke();

@@ -552,7 +552,7 @@ public partial class DesktopOrganizeBarWindow : Window
 
     private void ApplyMusicBeatVisual()
     {
-        MusicBeatVisual.ApplyHostHeight(FooterBeatHost, baseHeight: 72, _appConfig);
+        MusicBeatVisual.ApplyHostHeight(FooterBeatHost, MusicBeatVisual.OrganizeBaseHeight, _appConfig);
         MusicBeatVisual.ApplyStrip(_footerBeat, _appConfig);
     }
 

@@ -253,7 +253,7 @@ public partial class FenceWindow : Window
     public void ApplyMusicBeatVisual()
     {
         var cfg = _service.GetAppConfig?.Invoke();
-        MusicBeatVisual.ApplyHostHeight(FooterBeatHost, baseHeight: 78, cfg);
+        MusicBeatVisual.ApplyHostHeight(FooterBeatHost, MusicBeatVisual.FenceBaseHeight, cfg);
         MusicBeatVisual.ApplyStrip(_footerBeat, cfg);
     }
 

@@ -38,9 +38,9 @@ internal sealed class GlobalHotkey : IDisposable
     public event Action? Pressed;
 
     /// <summary>
-    /// The default vk 0x41 equals VkA, giving Ctrl+Shift+A without key repeat.
+    /// The defaults give Ctrl+Shift+A without key repeat.
     /// </summary>
-    public GlobalHotkey(Window window, int id = OrbHotkeyId, uint modifiers = ModControl | ModShift | ModNoRepeat, uint vk = 0x41)
+    public GlobalHotkey(Window window, int id = OrbHotkeyId, uint modifiers = ModControl | ModShift | ModNoRepeat, uint vk = VkA)
     {
         _window = window;
         _id = id;
