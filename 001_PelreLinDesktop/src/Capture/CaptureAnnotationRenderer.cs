@@ -208,7 +208,7 @@ public static class CaptureAnnotationRenderer
 
     private static FrameworkElement CreateLineVisual(LineCaptureAnnotation annotation)
     {
-        var visual = new System.Windows.Shapes.Line
+        return new System.Windows.Shapes.Line
         {
             X1 = annotation.Start.X,
             Y1 = annotation.Start.Y,
@@ -219,7 +219,6 @@ public static class CaptureAnnotationRenderer
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round
         };
-        return visual;
     }
 
     private static FrameworkElement CreateArrowVisual(ArrowCaptureAnnotation annotation)

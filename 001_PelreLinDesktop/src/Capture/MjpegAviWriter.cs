@@ -75,8 +75,7 @@ public sealed class MjpegAviWriter : IDisposable
         // The +4 covers the "movi" tag itself, which is counted in the LIST size. _moviDataStart -
         // 8 is the offset of that LIST's size field.
         var moviLen = (int)(moviEnd - _moviDataStart + 4);
-        var patchSize = (int)(_moviDataStart - 8);
-        _fs.Position = patchSize;
+        _fs.Position = _moviDataStart - 8;
         _bw.Write(moviLen);
         _fs.Position = moviEnd;
 

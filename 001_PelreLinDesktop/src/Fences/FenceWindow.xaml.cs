@@ -113,8 +113,7 @@ public partial class FenceWindow : Window
 
     private void ApplyAccent(string accent)
     {
-        var c = (SolidColorBrush)new BrushConverter().ConvertFromString(accent)!;
-        AccentDot.Fill = c;
+        AccentDot.Fill = (SolidColorBrush)new BrushConverter().ConvertFromString(accent)!;
         RootBorder.BorderThickness = new Thickness(0);
         RootBorder.BorderBrush = Brushes.Transparent;
     }

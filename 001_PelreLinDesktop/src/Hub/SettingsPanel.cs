@@ -39,8 +39,7 @@ public partial class SettingsPanel : UserControl
         _suppress = true;
 
         // The box shows on if either the stored setting or the live autostart state says so.
-        var autoOn = appConfig.StartWithWindows || AutostartService.IsEnabled();
-        StartWithWindowsCheck.IsChecked = autoOn;
+        StartWithWindowsCheck.IsChecked = appConfig.StartWithWindows || AutostartService.IsEnabled();
         NetTailCheck.IsChecked = appConfig.NetTailEnabled;
         HotkeyCheck.IsChecked = appConfig.HotkeyEnabled;
         ReleaseOnClickCheck.IsChecked = appConfig.ReleaseOnClick;

@@ -575,8 +575,7 @@ internal static class OrbBallTheme
         // the pill only mildly.
         var gray = (byte)Math.Clamp(
             0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B, 0, 255);
-        var desat = Blend(c, Color.FromRgb(gray, gray, gray), 0.35);
-        return desat;
+        return Blend(c, Color.FromRgb(gray, gray, gray), 0.35);
     }
 
     /// <summary>

@@ -30,12 +30,10 @@ public sealed class UpdateCheckService
     /// </summary>
     private static HttpClient CreateDirectHttp(TimeSpan timeout)
     {
-        var h = new System.Net.Http.HttpClient(new HttpClientHandler { UseProxy = false, Proxy = null })
+        return new HttpClient(new HttpClientHandler { UseProxy = false, Proxy = null })
         {
             Timeout = timeout,
         };
-
-        return h;
     }
     private static readonly HttpClient Http = CreateDirectHttp(TimeSpan.FromSeconds(30));
     private static readonly HttpClient DownloadHttp = CreateDirectHttp(TimeSpan.FromMinutes(30));
