@@ -101,7 +101,7 @@ public partial class App : System.Windows.Application
         _updates = new UpdateCheckService(_log, null);
         _updates.AttachAccount(_account);
 
-        _log.Info($"PelreLin.Desktop starting v{UpdateCheckService.GetCurrentVersion()} (Sprint 11)");
+        _log.Info($"PelreLin.Desktop starting v{UpdateCheckService.GetCurrentVersion()}");
 
         DispatcherUnhandledException += (_, args) =>
         {
