@@ -65,14 +65,14 @@ namespace PelreLin.SetupWizard
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"安装向导启动失败：\n{ex.Message}", "PelreLin", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(string.Format(WizardStrings.WizardStartFailedFmt, ex.Message), SetupPaths.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
             }
         }
 
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageBox.Show($"安装向导发生错误：\n{e.Exception.Message}", "PelreLin", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(string.Format(WizardStrings.WizardErrorFmt, e.Exception.Message), SetupPaths.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking the exception handled stops the runtime from ending the process itself, so
             // the exit code stays 1.
             e.Handled = true;

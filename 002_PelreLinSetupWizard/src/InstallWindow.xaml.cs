@@ -37,8 +37,7 @@ public partial class InstallWindow : Window
         // throws and lands on the final step.
         if (_setupExe is null && _payloadDir is null)
         {
-            ErrorText.Text =
-                "未找到安装包或程序文件。请通过 PelreLin-Setup.exe 启动本向导。";
+            ErrorText.Text = WizardStrings.NoSetupPackage;
             ErrorText.Visibility = Visibility.Visible;
         }
 
@@ -53,11 +52,11 @@ public partial class InstallWindow : Window
         Pane4.Visibility = _step == 4 ? Visibility.Visible : Visibility.Collapsed;
         Pane5.Visibility = _step == 5 ? Visibility.Visible : Visibility.Collapsed;
 
-        SetStepLabel(Step1Label, 1, "欢迎");
-        SetStepLabel(Step2Label, 2, "安装位置");
-        SetStepLabel(Step3Label, 3, "安装选项");
-        SetStepLabel(Step4Label, 4, "正在安装");
-        SetStepLabel(Step5Label, 5, "完成");
+        SetStepLabel(Step1Label, 1, WizardStrings.Welcome);
+        SetStepLabel(Step2Label, 2, WizardStrings.InstallLocation);
+        SetStepLabel(Step3Label, 3, WizardStrings.InstallOptions);
+        SetStepLabel(Step4Label, 4, WizardStrings.Installing);
+        SetStepLabel(Step5Label, 5, WizardStrings.Done);
 
         // Back is allowed only on steps 2 and 3; once installing has begun the wizard cannot
         // return to the options.
@@ -66,7 +65,7 @@ public partial class InstallWindow : Window
         NextButton.IsEnabled = !_busy;
         // Step 3 triggers the install and step 5 closes, so the primary button is relabelled to
         // match.
-        NextButton.Content = _step == 3 ? "安装" : _step == 5 ? "完成" : "下一步";
+        NextButton.Content = _step == 3 ? WizardStrings.Install : _step == 5 ? WizardStrings.Done : WizardStrings.Next;
 
         // Each time step 3 is shown, the desktop choice from step 2 is copied into the confirm
         // box, overwriting any earlier edit there.
@@ -77,7 +76,7 @@ public partial class InstallWindow : Window
     private void SetStepLabel(System.Windows.Controls.TextBlock label, int index, string name)
     {
         var active = _step == index;
-        label.Text = active ? "▸ " + name : "  " + name;
+        label.Text = active ? WizardStrings.StepActivePrefix + name : "  " + name;
         label.Foreground = active
             ? new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(0x7E, 0xB6, 0xFF))
@@ -90,7 +89,7 @@ public partial class InstallWindow : Window
         using var dialog = new FolderBrowserDialog
         {
             SelectedPath = PathBox.Text,
-            Description = "选择 PelreLin 安装目录"
+            Description = WizardStrings.BrowseFolder
         };
         if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             PathBox.Text = dialog.SelectedPath;
@@ -125,7 +124,7 @@ public partial class InstallWindow : Window
             // to the install itself.
             if (string.IsNullOrWhiteSpace(PathBox.Text))
             {
-                MessageBox.Show("请选择安装目录。", "PelreLin", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(WizardStrings.ChooseFolder, SetupPaths.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             _step = 3;
@@ -153,7 +152,7 @@ public partial class InstallWindow : Window
         RefreshUi();
 
         ProgressFill.Width = 0;
-        ProgressHint.Text = "正在安装…";
+        ProgressHint.Text = WizardStrings.InstallingEllipsis;
         ErrorText.Visibility = Visibility.Collapsed;
 
         // Options are read once up front so later checkbox changes cannot alter a running install.
@@ -168,7 +167,7 @@ public partial class InstallWindow : Window
             // Reported progress is a percentage 0–100; for example 40 on a 300-pixel track gives a
             // 120-pixel fill.
             ProgressFill.Width = Math.Max(0, parentWidth * Math.Clamp(p, 0, 100) / 100.0);
-            ProgressHint.Text = $"进度 {p:0}%";
+            ProgressHint.Text = string.Format(WizardStrings.ProgressFmt, p);
         });
 
         try
@@ -193,17 +192,17 @@ public partial class InstallWindow : Window
             }
             else
             {
-                throw new InvalidOperationException("未找到可用的安装源。");
+                throw new InvalidOperationException(WizardStrings.NoInstallSource);
             }
 
-            DoneText.Text = $"PelreLin 已成功安装到：\n{installDir}";
+            DoneText.Text = string.Format(WizardStrings.InstalledToFmt, installDir);
             _step = 5;
         }
         catch (Exception ex)
         {
             ErrorText.Text = ex.Message;
             ErrorText.Visibility = Visibility.Visible;
-            DoneText.Text = "安装未能完成。";
+            DoneText.Text = WizardStrings.InstallFailed;
             LaunchCheck.IsChecked = false;
             _step = 5;
         }

@@ -18,7 +18,7 @@ public partial class UninstallWindow : Window
     {
         InitializeComponent();
         _installDir = SetupPaths.ResolveInstalledDir(installDirHint) ?? SetupPaths.DefaultInstallDir;
-        InfoText.Text = $"当前版本：v{SetupPaths.Version}\n安装位置：{_installDir}";
+        InfoText.Text = string.Format(WizardStrings.VersionLocationFmt, SetupPaths.Version, _installDir);
         RefreshUi();
     }
 
@@ -29,10 +29,10 @@ public partial class UninstallWindow : Window
         Pane3.Visibility = _step == 3 ? Visibility.Visible : Visibility.Collapsed;
         Pane4.Visibility = _step == 4 ? Visibility.Visible : Visibility.Collapsed;
 
-        SetStepLabel(Step1Label, 1, "确认");
-        SetStepLabel(Step2Label, 2, "选项");
-        SetStepLabel(Step3Label, 3, "正在卸载");
-        SetStepLabel(Step4Label, 4, "完成");
+        SetStepLabel(Step1Label, 1, WizardStrings.Confirm);
+        SetStepLabel(Step2Label, 2, WizardStrings.Options);
+        SetStepLabel(Step3Label, 3, WizardStrings.Uninstalling);
+        SetStepLabel(Step4Label, 4, WizardStrings.Done);
 
         // Back works only from the options step; the confirm step has no earlier step and later
         // steps cannot be undone.
@@ -40,13 +40,13 @@ public partial class UninstallWindow : Window
         CancelButton.IsEnabled = !_busy && _step < 4;
         NextButton.IsEnabled = !_busy;
         // The options step starts the uninstall, so its button is labelled accordingly.
-        NextButton.Content = _step == 2 ? "卸载" : _step == 4 ? "完成" : "下一步";
+        NextButton.Content = _step == 2 ? WizardStrings.Uninstall : _step == 4 ? WizardStrings.Done : WizardStrings.Next;
     }
 
     private void SetStepLabel(System.Windows.Controls.TextBlock label, int index, string name)
     {
         var active = _step == index;
-        label.Text = active ? "▸ " + name : "  " + name;
+        label.Text = active ? WizardStrings.StepActivePrefix + name : "  " + name;
         label.Foreground = active
             ? new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(0x7E, 0xB6, 0xFF))
@@ -76,14 +76,14 @@ public partial class UninstallWindow : Window
         RefreshUi();
 
         ProgressFill.Width = 0;
-        ProgressHint.Text = "正在卸载…";
+        ProgressHint.Text = WizardStrings.UninstallingEllipsis;
         ErrorText.Visibility = Visibility.Collapsed;
 
         var progress = new Progress<double>(p =>
         {
             var parentWidth = ((System.Windows.FrameworkElement)ProgressFill.Parent).ActualWidth;
             ProgressFill.Width = Math.Max(0, parentWidth * Math.Clamp(p, 0, 100) / 100.0);
-            ProgressHint.Text = $"进度 {p:0}%";
+            ProgressHint.Text = string.Format(WizardStrings.ProgressFmt, p);
         });
 
         try
@@ -100,8 +100,8 @@ public partial class UninstallWindow : Window
             // The completion message follows the user-data choice so the user knows whether
             // settings remain.
             DoneText.Text = UserDataCheck.IsChecked == true
-                ? "PelreLin 已从本计算机移除，用户数据也已清除。"
-                : "PelreLin 已从本计算机移除。用户配置已保留，可在下次安装时继续使用。";
+                ? WizardStrings.UninstalledCleared
+                : WizardStrings.UninstalledKept;
             _step = 4;
         }
         catch (Exception ex)

@@ -1,8 +1,7 @@
 namespace PelreLin.SetupWizard;
 
 /// <summary>
-/// Texts shared across the wizard; many equal literals written inline in the windows, so a change
-/// here does not reach those places.
+/// Texts shared across the wizard.
 /// </summary>
 internal static class WizardStrings
 {
