@@ -766,7 +766,7 @@ public partial class FenceWindow : Window
             FontWeight = FontWeights.SemiBold,
             MinWidth = 88,
             MaxWidth = 180,
-            MaxLength = 32,
+            MaxLength = FenceService.MaxTitleLength,
             Padding = new Thickness(6, 2, 6, 2),
             Margin = new Thickness(0, 0, 4, 0),
             VerticalAlignment = VerticalAlignment.Center,
